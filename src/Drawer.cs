@@ -37,6 +37,11 @@ internal static class Compat
     public static int ProcessId => System.Diagnostics.Process.GetCurrentProcess().Id;
 
     /// <summary>
+    /// <c>OperatingSystem.IsWindows</c> is not available on .NET Framework.
+    /// </summary>
+    public static bool IsWindows() => System.Environment.OSVersion.Platform == PlatformID.Win32NT;
+
+    /// <summary>
     /// <c>KeyValuePair.Deconstruct</c> is not available on .NET Framework.
     /// </summary>
     public static void Deconstruct<TKey, TValue>(

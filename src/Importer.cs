@@ -305,7 +305,7 @@ public static class Importer
                 return null;
             }
             var folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 ParentLayer,
                 "rhino-textures");
             Directory.CreateDirectory(folder);

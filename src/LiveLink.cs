@@ -337,7 +337,7 @@ public static class LiveLink
     private static Dictionary<string, object?> Report(RhinoDoc doc, HashSet<string> built, Notice? notice)
     {
         Dictionary<string, object?> snapshot;
-        lock (Cache) { snapshot = SnapshotBuilder.Build(doc, built, colours: false, Cache); }
+        lock (Cache) { snapshot = SnapshotBuilder.Build(doc, built, withMeshes: false, Cache); }
 
         var report = new Dictionary<string, object?>
         {

@@ -113,14 +113,14 @@ public class SidaPanel : Panel
     /// </summary>
     private static bool RhinoInFront()
     {
-        if (!OperatingSystem.IsWindows()) return true;
+        if (!Compat.IsWindows()) return true;
 
         try
         {
             nint foreground = GetForegroundWindow();
             // No foreground window counts as away, so the next real return is seen as a
             // transition.
-            if (foreground == nint.Zero) return false;
+            if (foreground == IntPtr.Zero) return false;
             GetWindowThreadProcessId(foreground, out uint process);
             return (int)process == Compat.ProcessId;
         }

@@ -14,7 +14,27 @@ public class SidaRhinoPlugIn : PlugIn
     /// <summary>
     /// Instance is null until the host constructs the plugin.
     /// </summary>
-    public SidaRhinoPlugIn() => Instance = this;
+    public SidaRhinoPlugIn()
+    {
+        Instance = this;
+        // Hooked in the constructor, before OnLoad runs, so it is already in place when code
+        // first touches the dependent libraries.
+        AppDomain.CurrentDomain.AssemblyResolve += BesideThePlugIn;
+    }
+
+    /// <summary>
+    /// Rhino does not find the other dlls beside the plug-in (System.Text.Json and the like) by
+    /// itself, though this plug-in's code already uses their types. A dll of the asked name in
+    /// the plug-in's folder is read from there; anything else is left to the default rules.
+    /// </summary>
+    private static System.Reflection.Assembly? BesideThePlugIn(object? sender, ResolveEventArgs args)
+    {
+        var name = new System.Reflection.AssemblyName(args.Name).Name;
+        var folder = Path.GetDirectoryName(typeof(SidaRhinoPlugIn).Assembly.Location);
+        if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(folder)) return null;
+        var path = Path.Combine(folder, name + ".dll");
+        return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+    }
 
     public static SidaRhinoPlugIn? Instance { get; private set; }
 
