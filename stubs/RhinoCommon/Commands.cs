@@ -37,6 +37,12 @@ namespace Rhino.Commands
         {
             _running++;
             try { return RunCommand(doc, RunMode.Interactive); }
+            catch (Exception error)
+            {
+                // Rhino catches what a command throws, and says it.
+                RhinoApp.WriteLine($"{EnglishName}: {error}");
+                return Result.Failure;
+            }
             finally { _running--; }
         }
     }

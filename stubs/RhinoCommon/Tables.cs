@@ -21,12 +21,17 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     {
         var copy = attributes.Duplicate();
         if (copy.ObjectId == Guid.Empty) copy.ObjectId = Guid.NewGuid();
-        Guid id = _doc.File.Objects.Add(geometry, copy);
+        Guid id = Put(geometry, copy);
         if (id == Guid.Empty) return id;
         _objects.Add(new RhinoObject(_doc, _doc.File.Objects.FindId(id)));
         _doc.Added();
         return id;
     }
+
+    /// <summary>The File3dm takes a text only through AddText.</summary>
+    private Guid Put(GeometryBase geometry, ObjectAttributes attributes) => geometry is TextEntity text
+        ? _doc.File.Objects.AddText(text.PlainText, text.Plane, text.TextHeight, "Arial", false, false, text.Justification, attributes)
+        : _doc.File.Objects.Add(geometry, attributes);
 
     public bool Delete(RhinoObject object_, bool quiet)
     {
@@ -47,7 +52,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         var attributes = newAttributes.Duplicate();
         attributes.ObjectId = objectId;
         _doc.File.Objects.Delete(objectId);
-        _doc.File.Objects.Add(geometry, attributes);
+        Put(geometry, attributes);
         object_.Replace(_doc.File.Objects.FindId(objectId));
         _doc.Modified();
         return true;
