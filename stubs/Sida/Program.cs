@@ -249,7 +249,7 @@ List<string> Figures(List<JsonNode> built)
 static double Area(List<double[]> ring)
 {
     double area = 0;
-    for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++) area += (ring[j][0] + ring[i][0]) * (ring[j][1] - ring[i][1]);
+    for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++) area += ring[j][0] * ring[i][1] - ring[i][0] * ring[j][1];
     return area / 2;
 }
 
