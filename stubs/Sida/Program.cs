@@ -52,13 +52,14 @@ app.MapGet("/api/rhino/commands", (string doc, long? after) =>
 app.MapPost("/api/rhino/commands", async (HttpRequest request, string doc) =>
 {
     if (await JsonNode.ParseAsync(request.Body) is not JsonObject command) return Refuse(400, "명령은 JSON 개체여야 합니다.");
+    long id;
     lock (gate)
     {
-        command["id"] = ++lastCommand;
+        command["id"] = id = ++lastCommand;
         if (!queued.TryGetValue(doc, out var list)) queued[doc] = list = new List<JsonNode>();
         list.Add(command);
     }
-    return Results.Json(new { id = lastCommand });
+    return Results.Json(new { id });
 });
 
 app.MapPost("/api/rhino/live", async (HttpRequest request) =>
