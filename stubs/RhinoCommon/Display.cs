@@ -40,8 +40,6 @@ public sealed class RhinoViewport
     public bool IsParallelProjection { get; private set; }
     public bool IsPerspectiveProjection => !IsParallelProjection;
     public Vector3d CameraDirection { get; private set; }
-    /// <summary>What the last zoom framed, in model units.</summary>
-    public BoundingBox Framed { get; private set; } = BoundingBox.Empty;
 
     public bool SetProjection(DefinedViewportProjection projection, string viewName, bool updateConstructionPlane)
     {
@@ -70,11 +68,6 @@ public sealed class RhinoViewport
 
     public bool ZoomExtentsSelected() => Frame(_doc.Objects.GetSelectedObjects(false, false));
 
-    private bool Frame(IEnumerable<RhinoObject> objects)
-    {
-        var box = BoundingBox.Empty;
-        foreach (RhinoObject object_ in objects) box.Union(object_.Geometry.GetBoundingBox(false));
-        if (box.IsValid) Framed = box;
-        return box.IsValid;
-    }
+    /// <summary>The renderer is not rebuilt: a zoom only answers whether there is anything to frame.</summary>
+    private static bool Frame(IEnumerable<RhinoObject> objects) => objects.Any(o => o.Geometry.GetBoundingBox(false).IsValid);
 }

@@ -68,8 +68,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     public int UnselectAll()
     {
         int count = 0;
-        foreach (RhinoObject object_ in _objects.Where(o => o.IsSelected(false) > 0).ToList())
-            count += object_.Select(false);
+        foreach (RhinoObject object_ in GetSelectedObjects(false, false)) count += object_.Select(false);
         if (count > 0) _doc.DeselectedAll();
         return count;
     }
