@@ -26,7 +26,8 @@ app.Urls.Add($"http://127.0.0.1:{port}");
 var gate = new object();
 var reports = new Dictionary<string, JsonNode>();
 var queued = new Dictionary<string, List<JsonNode>>();
-long lastCommand = 0;
+// Command ids keep rising across restarts: the plug-in runs only ids above the last one it did.
+long lastCommand = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
 JsonArray Meanings() => JsonNode.Parse(File.ReadAllText(Path.Combine(data, "meanings.json")))!.AsArray();
 string ProjectDir(string project) => Path.Combine(data, "projects", project);

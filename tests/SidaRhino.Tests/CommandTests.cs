@@ -54,7 +54,9 @@ public class CommandTests(Host host)
         Assert.All(slabs, s => Assert.True(s.Geometry.GetBoundingBox(true).Min.X >= 20 - 1e-6));
 
         Assert.True(RhinoApp.RunScript("_SidaDraw", echo: false));
-        Assert.NotEmpty(Drawn(doc, "footprint"));
+        BoundingBox fill = Drawn(doc, "footprint").Single(o => o.Geometry is Hatch).Geometry.GetBoundingBox(true);
+        BoundingBox outline = Drawn(doc, "footprint").First(o => o.Geometry is Curve).Geometry.GetBoundingBox(true);
+        Assert.True(fill.Min.DistanceTo(outline.Min) < 1e-6 && fill.Max.DistanceTo(outline.Max) < 1e-6, $"{fill} off {outline}");
         Assert.Equal(3, Drawn(doc, "massing").Count(o => o.Geometry is Brep));
     }
 

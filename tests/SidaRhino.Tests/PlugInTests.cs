@@ -22,13 +22,17 @@ public class PlugInTests(Host host)
     [Fact]
     public void ThePanelSaysSidaIsOffAndFollowsItComingBack()
     {
+        RhinoDoc shown = Host.Document();
+        Host.Box(shown, "Building", 0, 0, 10, 20, 9);
+        string FloorHeight() => shown.Layers.FindIndex(shown.Layers.FindByFullPath("Building", -1))!.GetUserString(Meanings.FloorHeightKey);
+        host.Queue("""{"type": "set_layer", "path": "Building", "meaning": "building", "floor_height": 2}""");
+        Host.Until(() => FloorHeight() == "2");
         host.StopSida();
         try
         {
             Host.Until(() => !LiveLink.Up);
-            RhinoDoc doc = Host.Document();
             Assert.True(RhinoApp.RunScript("SidaPanel", echo: false));
-            var items = ((StackLayout)Panels.GetPanel<SidaPanel>(doc.RuntimeSerialNumber)!.Content).Items;
+            var items = ((StackLayout)Panels.GetPanel<SidaPanel>(shown.RuntimeSerialNumber)!.Content).Items;
             var (words, browser) = ((Label)items[0].Control, (Button)items[1].Control);
             Assert.StartsWith("Sida 앱이 꺼져 있습니다.", words.Text);
             Assert.False(browser.Visible);
@@ -37,10 +41,12 @@ public class PlugInTests(Host host)
         {
             host.StartSida();
         }
-        var panel = Panels.GetPanel<SidaPanel>(RhinoDoc.ActiveDoc!.RuntimeSerialNumber)!;
+        var panel = Panels.GetPanel<SidaPanel>(shown.RuntimeSerialNumber)!;
         var button = (Button)((StackLayout)panel.Content).Items[1].Control;
         Host.Until(() => button.Visible);
         Assert.Contains("브라우저에서 열면", ((Label)((StackLayout)panel.Content).Items[0].Control).Text);
+        host.Queue("""{"type": "set_layer", "path": "Building", "meaning": "building", "floor_height": 3}""");
+        Host.Until(() => FloorHeight() == "3");
     }
 
     [Fact]
