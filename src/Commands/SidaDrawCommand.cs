@@ -22,10 +22,9 @@ public class SidaDrawCommand : Command
         if (pushed is null) return Result.Failure;
         string project = Meanings.Project(doc)!;
 
-        int drawn = 0;
-        uint undo = doc.BeginUndoRecord("SidaDraw");
-        try
+        return InOneUndoRecord(doc, "SidaDraw", "다이어그램을 그렸습니다", () =>
         {
+            int drawn = 0;
             foreach ((string kind, string title, bool ready, string reason) in SidaPushCommand.Client.Diagrams(project, pushed.SnapshotId))
             {
                 if (asked is not null && !asked.Contains(kind)) continue;
@@ -37,6 +36,18 @@ public class SidaDrawCommand : Command
                 using JsonDocument drawing = SidaPushCommand.Client.Drawing(project, pushed.SnapshotId, kind);
                 drawn += Drawer.Draw(doc, drawing.RootElement);
             }
+            return drawn;
+        });
+    }
+
+    /// <summary>Draws as one undo record, then says how many objects were drawn, or why nothing was.</summary>
+    internal static Result InOneUndoRecord(RhinoDoc doc, string undoName, string said, Func<int> draw)
+    {
+        int drawn;
+        uint undo = doc.BeginUndoRecord(undoName);
+        try
+        {
+            drawn = draw();
         }
         catch (SidaException ex)
         {
@@ -47,7 +58,7 @@ public class SidaDrawCommand : Command
         {
             doc.EndUndoRecord(undo);
         }
-        LiveLink.Say($"다이어그램을 그렸습니다 (개체 {drawn}개).");
+        LiveLink.Say($"{said} (개체 {drawn}개).");
         return Result.Success;
     }
 }

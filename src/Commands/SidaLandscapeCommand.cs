@@ -36,24 +36,11 @@ public class SidaLandscapeCommand : Command
         FigureLines? pushed = SidaPushCommand.Push(doc);
         if (pushed is null) return Result.Failure;
 
-        int drawn;
-        uint undo = doc.BeginUndoRecord("SidaLandscape");
-        try
+        return SidaDrawCommand.InOneUndoRecord(doc, "SidaLandscape", "조경을 그렸습니다", () =>
         {
             using JsonDocument drawing = SidaPushCommand.Client.Landscape(Meanings.Project(doc)!, pushed.SnapshotId, ring, style,
                 shuffle ? new Random().Next() : null);
-            drawn = Drawer.Draw(doc, drawing.RootElement);
-        }
-        catch (SidaException ex)
-        {
-            LiveLink.Say(ex.Message, ok: false);
-            return Result.Failure;
-        }
-        finally
-        {
-            doc.EndUndoRecord(undo);
-        }
-        LiveLink.Say($"조경을 그렸습니다 (개체 {drawn}개).");
-        return Result.Success;
+            return Drawer.Draw(doc, drawing.RootElement);
+        });
     }
 }
