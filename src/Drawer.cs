@@ -337,7 +337,7 @@ public static class Drawer
                         text.TextHeight = item.GetProperty("size").GetDouble() * toDoc;
                         // Any anchor other than "middle" or "end", including a missing one, is
                         // left-aligned. All anchors sit on the text's baseline.
-                        text.Justification = item.GetProperty("anchor").GetString() switch
+                        text.Justification = (item.TryGetProperty("anchor", out JsonElement anchor) ? anchor.GetString() : null) switch
                         {
                             "middle" => TextJustification.BottomCenter,
                             "end" => TextJustification.BottomRight,
@@ -482,12 +482,14 @@ public static class Drawer
     private static int Layer(RhinoDoc doc, string parentName, string title)
     {
         // The parent is looked up as a full path, so a parent name containing "::" refers to a
-        // nested layer. When it is not found, it is added under that name as a single top-level
-        // layer.
+        // nested layer. When it is not found, each missing level of that path is added.
         int parentIndex = doc.Layers.FindByFullPath(parentName, -1);
         if (parentIndex < 0)
         {
-            parentIndex = doc.Layers.Add(new Rhino.DocObjects.Layer { Name = parentName });
+            int cut = parentName.LastIndexOf("::", StringComparison.Ordinal);
+            parentIndex = cut > 0
+                ? Layer(doc, parentName.Substring(0, cut), parentName.Substring(cut + 2))
+                : doc.Layers.Add(new Rhino.DocObjects.Layer { Name = parentName });
             Meanings.Set(doc, parentIndex, "ignore", null);
         }
         int index = doc.Layers.FindByFullPath(parentName + "::" + title, -1);

@@ -147,15 +147,16 @@ public sealed class SidaClient
     {
         // This uses the 8-second client, since it is polled repeatedly. A transport error surfaces
         // as the raw exception, not as a SidaException.
-        var response = Quick.GetAsync($"{BaseUrl}/api/rhino/commands?doc={Uri.EscapeDataString(doc)}&after={after}").GetAwaiter().GetResult();
+        using var response = Quick.GetAsync($"{BaseUrl}/api/rhino/commands?doc={Uri.EscapeDataString(doc)}&after={after}").GetAwaiter().GetResult();
         EnsureOk(response);
         return JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
     }
 
     public void Report(Dictionary<string, object?> report)
     {
-        var content = new StringContent(JsonSerializer.Serialize(report, JsonOptions), Encoding.UTF8, "application/json");
-        EnsureOk(Quick.PostAsync(BaseUrl + "/api/rhino/live", content).GetAwaiter().GetResult());
+        using var content = new StringContent(JsonSerializer.Serialize(report, JsonOptions), Encoding.UTF8, "application/json");
+        using var response = Quick.PostAsync(BaseUrl + "/api/rhino/live", content).GetAwaiter().GetResult();
+        EnsureOk(response);
     }
 
     public void View(string doc, long command, string title, byte[] png)
@@ -165,7 +166,8 @@ public sealed class SidaClient
         part.Headers.ContentType = new MediaTypeHeaderValue("image/png");
         form.Add(part, "view", "view.png");
         var url = $"{BaseUrl}/api/rhino/live/view?doc={Uri.EscapeDataString(doc)}&command={command}&title={Uri.EscapeDataString(title)}";
-        EnsureOk(Quick.PostAsync(url, form).GetAwaiter().GetResult());
+        using var response = Quick.PostAsync(url, form).GetAwaiter().GetResult();
+        EnsureOk(response);
     }
 
     private static IReadOnlyList<string> Lines(JsonElement figures)

@@ -171,9 +171,12 @@ public class SidaPanel : Panel
     {
         if (disposing)
         {
-            // Stopped so no tick runs against disposed controls.
+            // Stopped so no tick runs against disposed controls, then released: the timers are
+            // not child controls, so the panel's own disposal does not reach them.
             _timer.Stop();
             _front.Stop();
+            _timer.Dispose();
+            _front.Dispose();
         }
 
         base.Dispose(disposing);

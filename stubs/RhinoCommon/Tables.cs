@@ -90,8 +90,10 @@ public sealed class LayerTable : IEnumerable<Layer>
         => this.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase))?.Index
            ?? notFoundReturnValue;
 
+    /// <summary>As in Rhino, a name holding the path separator "::" is refused with -1.</summary>
     public int Add(Layer layer)
     {
+        if (layer.Name.Contains(ModelComponent.NamePathSeparator)) return -1;
         _doc.File.AllLayers.Add(layer);
         _doc.LayersChanged();
         return _doc.File.AllLayers.Count - 1;

@@ -86,6 +86,15 @@ public class DocumentTests
         Assert.Equal(2, WithKey(doc, Drawer.KindKey, "test").Count);
         Assert.Equal(4, doc.Objects.Count());
         Assert.All(WithKey(doc, Drawer.KindKey, "test"), o => Assert.True(o.Geometry.GetBoundingBox(true).Min.X >= 20 - 1e-9));
+
+        // A layer path whose levels are not there yet, and a text without an anchor.
+        using JsonDocument note = JsonDocument.Parse("""
+            {"kind": "note", "title": "Note", "layer": "Plans::Sida", "bounds": [0, 0, 1, 1], "items": [
+              {"type": "text", "at": [0, 0, 0], "text": "A", "size": 1, "upright": false}]}
+            """);
+        Assert.Equal(1, Drawer.Draw(doc, note.RootElement));
+        Assert.True(doc.Layers.FindByFullPath("Plans::Sida::Note", -1) >= 0);
+        Assert.Equal(TextJustification.BottomLeft, ((TextEntity)WithKey(doc, Drawer.KindKey, "note").Single().Geometry).Justification);
     }
 
     [Theory]
