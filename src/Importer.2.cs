@@ -99,19 +99,19 @@ public static class Importer
 
         // What Sida left before: untouched since (stamp still true) goes off,
         // changed since stays.
-        var keep = new List<RhinoObject>();
-        var rip = new List<RhinoObject>();
+        var leaving = new List<RhinoObject>();
+        var edited = new List<RhinoObject>();
         foreach (var o in doc.Objects)
         {
             if (string.IsNullOrEmpty(o.Attributes.GetUserString(IdKey))) continue;
             string marked = o.Attributes.GetUserString(StampKey) ?? "";
             // An object without a stamp lands in the list that is deleted. Only a stamp that is
             // present and differs from the current bounds marks a client change that is kept.
-            if (marked != "" && marked != Stamp(o.Geometry)) rip.Add(o);
-            else keep.Add(o);
+            if (marked != "" && marked != Stamp(o.Geometry)) edited.Add(o);
+            else leaving.Add(o);
         }
         // The changed objects lose their tags and keep the old id.
-        foreach (var o in rip)
+        foreach (var o in edited)
         {
             // Only the id is kept. An object kept a second time has its earlier FromKey
             // overwritten with this id.
@@ -121,9 +121,9 @@ public static class Importer
             o.CommitChanges();
         }
         // What Sida itself left untouched goes off.
-        foreach (var o in keep)
+        foreach (var o in leaving)
             doc.Objects.Delete(o, true);
-        KeptLast = rip.Count;
+        KeptLast = edited.Count;
 
         // The file's layer tree is mirrored in full. A "sida.layers" = "own"
         // mark on the file puts the layers at their own places; otherwise they
@@ -133,17 +133,17 @@ public static class Importer
         string prefix = own ? "" : $"{ParentLayer}::";
         // With "own" layers this is the current layer, which is the fallback for objects whose
         // layer is not mapped. Otherwise the Sida parent layer is the fallback.
-        int File3dmLayerIndex = doc.Layers.CurrentLayerIndex;
+        int current = doc.Layers.CurrentLayerIndex;
         Guid parentId = Guid.Empty;
         if (!own)
         {
-            File3dmLayerIndex = doc.Layers.FindByFullPath(ParentLayer, -1);
-            if (File3dmLayerIndex < 0)
+            current = doc.Layers.FindByFullPath(ParentLayer, -1);
+            if (current < 0)
             {
                 Layer parent = new() { Name = ParentLayer };
-                File3dmLayerIndex = doc.Layers.Add(parent);
+                current = doc.Layers.Add(parent);
             }
-            parentId = doc.Layers.FindIndex(File3dmLayerIndex).Id;
+            parentId = doc.Layers.FindIndex(current).Id;
         }
 
         var byId = new Dictionary<Guid, Rhino.DocObjects.Layer>();
@@ -183,7 +183,7 @@ public static class Importer
 
             var orn = new ObjectAttributes()
             {
-                LayerIndex = map.TryGetValue(o.Attributes.LayerIndex, out int there) ? there : File3dmLayerIndex,
+                LayerIndex = map.TryGetValue(o.Attributes.LayerIndex, out int there) ? there : current,
                 Name = o.Attributes.Name
             };
             var strings = o.Attributes.GetUserStrings();

@@ -46,7 +46,7 @@ public static class Importer
     public static string Said(int count)
     {
         var that = KeptLast > 0 ? $" 전에 가져온 뒤 고친 개체 {KeptLast}개는 그대로 두었습니다." : "";
-        var own = OwnLayersLast ? "내 파일의 레이어 자리에" : "레이어 Sida";
+        var own = OwnLayersLast ? "내 파일의 레이어 자리에" : $"레이어 {ParentLayer}";
         return $"제도판을 가져왔습니다 (개체 {count}개, {own}).{that}";
     }
 
@@ -80,45 +80,45 @@ public static class Importer
         // Out with the old: ours, by id. But one that's moved off where the import put it is
         // your editing - it stays, and keeps the old id as its origin. Objects without a
         // stamp leave too.
-        var markless = new List<RhinoObject>();
+        var leaving = new List<RhinoObject>();
         var edited = new List<RhinoObject>();
-        foreach (var object_ in doc.Objects)
+        foreach (var obj in doc.Objects)
         {
-            if (string.IsNullOrEmpty(object_.Attributes.GetUserString(IdKey)))
+            if (string.IsNullOrEmpty(obj.Attributes.GetUserString(IdKey)))
             {
                 continue;
             }
-            var stamp = object_.Attributes.GetUserString(StampKey);
+            var stamp = obj.Attributes.GetUserString(StampKey);
             // An object carrying an id but an empty stamp goes to the delete list. Only a stamp
             // that is present and differs marks the object as edited.
-            if (!string.IsNullOrEmpty(stamp) && stamp != Stamp(object_.Geometry))
+            if (!string.IsNullOrEmpty(stamp) && stamp != Stamp(obj.Geometry))
             {
-                edited.Add(object_);
+                edited.Add(obj);
             }
             else
             {
-                markless.Add(object_);
+                leaving.Add(obj);
             }
         }
-        foreach (var object_ in edited)
+        foreach (var obj in edited)
         {
-            object_.Attributes.SetUserString(FromKey, object_.Attributes.GetUserString(IdKey));
+            obj.Attributes.SetUserString(FromKey, obj.Attributes.GetUserString(IdKey));
             // Dropping the id and stamp keeps the next import from deleting or re-checking this
             // object. The old id survives only under FromKey.
-            object_.Attributes.DeleteUserString(IdKey);
-            object_.Attributes.DeleteUserString(StampKey);
-            object_.CommitChanges();
+            obj.Attributes.DeleteUserString(IdKey);
+            obj.Attributes.DeleteUserString(StampKey);
+            obj.CommitChanges();
         }
-        foreach (var object_ in markless)
+        foreach (var obj in leaving)
         {
-            doc.Objects.Delete(object_, true);
+            doc.Objects.Delete(obj, true);
         }
         KeptLast = edited.Count;
 
         // The file says which tree its layers go under: their own names, or the Sida tree.
         var own = file.Strings.GetValue(LayersKey) == "own";
         OwnLayersLast = own;
-        var prefix = own ? "" : "Sida::";
+        var prefix = own ? "" : ParentLayer + "::";
 
         // With the file's own layers, an object whose layer index is not among the file's layers
         // lands on the user's current layer.
@@ -136,26 +136,26 @@ public static class Importer
 
         // Their own tree (the model's layers are in the file): copy its structure,
         // colors and visibility into our doc.
-        var old = new Dictionary<Guid, Layer>();
+        var byId = new Dictionary<Guid, Layer>();
         foreach (var layer in file.AllLayers)
         {
-            old[layer.Id] = layer;
+            byId[layer.Id] = layer;
         }
         var made = new Dictionary<int, int>();
         foreach (var layer in file.AllLayers)
         {
-            var path = prefix + FullPathOf(old, layer);
+            var path = prefix + FullPathOf(byId, layer);
             // A layer already at this full path is reused, and its color and visibility are left
             // as they are.
             var found = doc.Layers.FindByFullPath(path, -1);
             if (found < 0)
             {
                 var under = parent;
-                if (layer.ParentLayerId != Guid.Empty && old.TryGetValue(layer.ParentLayerId, out var up))
+                if (layer.ParentLayerId != Guid.Empty && byId.TryGetValue(layer.ParentLayerId, out var up))
                 {
                     // This finds the parent only if the file lists it before the child. Otherwise
                     // the layer goes under the root held in parent.
-                    var position = doc.Layers.FindByFullPath(prefix + FullPathOf(old, up), -1);
+                    var position = doc.Layers.FindByFullPath(prefix + FullPathOf(byId, up), -1);
                     if (position >= 0)
                     {
                         under = doc.Layers.FindIndex(position).Id;
@@ -175,11 +175,11 @@ public static class Importer
         var count = 0;
         // Maps each file material index to a document material index, including -1 for misses, so
         // each file material is rebuilt at most once per import.
-        var layers = new Dictionary<int, int>();
+        var materials = new Dictionary<int, int>();
         var kinds = new Dictionary<int, HashSet<string>>();
-        foreach (var object_ in file.Objects)
+        foreach (var obj in file.Objects)
         {
-            var geometry = object_.Geometry?.Duplicate();
+            var geometry = obj.Geometry?.Duplicate();
             if (geometry == null)
             {
                 continue;
@@ -187,25 +187,25 @@ public static class Importer
             geometry.Transform(fit);
             var attributes = new ObjectAttributes
             {
-                LayerIndex = made.TryGetValue(object_.Attributes.LayerIndex, out var found) ? found : current,
-                Name = object_.Attributes.Name,
+                LayerIndex = made.TryGetValue(obj.Attributes.LayerIndex, out var found) ? found : current,
+                Name = obj.Attributes.Name,
             };
             // Per-object materials survive the trip.
-            if (object_.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject
-                && object_.Attributes.MaterialIndex >= 0)
+            if (obj.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject
+                && obj.Attributes.MaterialIndex >= 0)
             {
-                var made_ = MaterialOf(doc, file, object_.Attributes.MaterialIndex, layers);
-                if (made_ >= 0)
+                var material = MaterialOf(doc, file, obj.Attributes.MaterialIndex, materials);
+                if (material >= 0)
                 {
-                    attributes.MaterialIndex = made_;
+                    attributes.MaterialIndex = material;
                     attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
                 }
             }
-            foreach (var key in object_.Attributes.GetUserStrings().AllKeys!)
+            foreach (var key in obj.Attributes.GetUserStrings().AllKeys!)
             {
                 if (key != null)
                 {
-                    attributes.SetUserString(key, object_.Attributes.GetUserStrings()[key]!);
+                    attributes.SetUserString(key, obj.Attributes.GetUserStrings()[key]!);
                 }
             }
             // Stamp what just came in (to check later whether it stays as it was);
@@ -266,13 +266,13 @@ public static class Importer
         {
             return found;
         }
-        var made_ = -1;
+        var index = -1;
         if (file.AllMaterials.FindIndex(fileIndex) is { } material)
         {
             // A named material already in the document is reused unchanged. Unnamed ones are
             // always copied.
-            made_ = string.IsNullOrEmpty(material.Name) ? -1 : doc.Materials.Find(material.Name, true);
-            if (made_ < 0)
+            index = string.IsNullOrEmpty(material.Name) ? -1 : doc.Materials.Find(material.Name, true);
+            if (index < 0)
             {
                 var copy = new Material(material);
                 var texture = copy.GetTexture(TextureType.Bitmap);
@@ -285,11 +285,11 @@ public static class Importer
                         copy.SetTexture(texture, TextureType.Bitmap);
                     }
                 }
-                made_ = doc.Materials.Add(copy);
+                index = doc.Materials.Add(copy);
             }
         }
-        made[fileIndex] = made_;
-        return made_;
+        made[fileIndex] = index;
+        return index;
     }
 
     /// <summary>The image an embedded material carries, out to disk so the redraw can find it.</summary>
