@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
@@ -147,17 +146,15 @@ public static class Drawer
             title = drawing.GetProperty("title").GetString() ?? kind;
             // in_place: the client drew it itself and sent it to place —
             // keep the coordinates as they came instead of the empty corner.
-            JsonElement inPlaceE;
             // Only a JSON true counts; a missing key, false or the string "true" all leave the
             // drawing to be moved to the open corner.
-            inPlace = drawing.TryGetProperty("in_place", out inPlaceE)
+            inPlace = drawing.TryGetProperty("in_place", out JsonElement inPlaceE)
                 && inPlaceE.ValueKind == JsonValueKind.True;
             // A diagram lands in its own layer beside the Sida layer, or in
             // the layer the drawing names.
-            JsonElement layerE;
             // A "layer" that is present but not a string is ignored rather than rejected, and the
             // drawing falls back to the Sida parent layer.
-            parent = drawing.TryGetProperty("layer", out layerE) && layerE.ValueKind == JsonValueKind.String
+            parent = drawing.TryGetProperty("layer", out JsonElement layerE) && layerE.ValueKind == JsonValueKind.String
                 ? layerE.GetString() ?? ParentLayer
                 : ParentLayer;
 
@@ -185,7 +182,7 @@ public static class Drawer
                 // The stored stamp is compared with the piece's mark as it is now. Any difference
                 // counts as a change by the client, including a move or a new text, and the piece
                 // is kept. A piece without a stamp reads as changed, so it is kept too.
-                if (old.Attributes.GetUserString("sida.stamp") == Mark(old.Geometry))
+                if (old.Attributes.GetUserString(Importer.StampKey) == Mark(old.Geometry))
                 {
                     doc.Objects.Delete(old, true);
                 }
@@ -194,7 +191,7 @@ public static class Drawer
                     // Both keys go, so the next send of this kind no longer sees the piece as
                     // Sida's. The piece then counts as the client's own content in Corner.
                     old.Attributes.DeleteUserString(KindKey);
-                    old.Attributes.DeleteUserString("sida.stamp");
+                    old.Attributes.DeleteUserString(Importer.StampKey);
                     old.CommitChanges();
                 }
             }
@@ -221,9 +218,9 @@ public static class Drawer
                     : title;
                 // Cached per run, so items that share a tag look their layer up once. Layer itself
                 // finds an existing sublayer before it would add one.
-                if (!layers.TryGetValue(key, out int level))
-                    layers[key] = level = Layer(doc, parent, key);
-                return level;
+                if (!layers.TryGetValue(key, out int index))
+                    layers[key] = index = Layer(doc, parent, key);
+                return index;
             }
             // Every item sets its layer before it draws, so this value is only ever seen before
             // the first item.
@@ -254,10 +251,8 @@ public static class Drawer
                 {
                     var color = Colour(item.GetProperty("color").GetString());
                     // A light fill lightens the same color 50% toward white.
-                    {
-                        if (item.TryGetProperty("light", out JsonElement lightE) && lightE.ValueKind == JsonValueKind.True)
-                            color = Color.FromArgb((color.R + 255) / 2, (color.G + 255) / 2, (color.B + 255) / 2);
-                    }
+                    if (item.TryGetProperty("light", out JsonElement lightE) && lightE.ValueKind == JsonValueKind.True)
+                        color = Color.FromArgb((color.R + 255) / 2, (color.G + 255) / 2, (color.B + 255) / 2);
                     var loops = RingCurves(item.GetProperty("rings"), item.GetProperty("z").GetDouble());
                     // The fill is a solid hatch, which keeps inner loops as
                     // holes; planar breps are the fallback when no hatch
@@ -282,22 +277,20 @@ public static class Drawer
                     if (item.GetProperty("closed").GetBoolean()) points.Add(points[0]);
                     bool bold = item.GetProperty("bold").GetBoolean();
                     bool dashed = item.GetProperty("dashed").GetBoolean();
+                    Out(new PolylineCurve(points), Colour(item.GetProperty("color").GetString()), attrs =>
                     {
-                        Out(new PolylineCurve(points), Colour(item.GetProperty("color").GetString()), attrs =>
+                        // This is an object plot weight of 0.5, and it applies only when
+                        // "bold" is true. Otherwise the layer's weight applies.
+                        if (bold) { attrs.PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject; attrs.PlotWeight = 0.5; }
+                        // The lookup is by name. When the document has no "Dashed" linetype,
+                        // the line is drawn solid and no error is raised.
+                        var pattern = dashed ? doc.Linetypes.FindName("Dashed") : null;
+                        if (pattern is not null)
                         {
-                            // This is an object plot weight of 0.5, and it applies only when
-                            // "bold" is true. Otherwise the layer's weight applies.
-                            if (bold) { attrs.PlotWeightSource = ObjectPlotWeightSource.PlotWeightFromObject; attrs.PlotWeight = 0.5; }
-                            // The lookup is by name. When the document has no "Dashed" linetype,
-                            // the line is drawn solid and no error is raised.
-                            var pattern = dashed ? doc.Linetypes.FindName("Dashed") : null;
-                            if (pattern is not null)
-                            {
-                                attrs.LinetypeSource = ObjectLinetypeSource.LinetypeFromObject;
-                                attrs.LinetypeIndex = pattern.Index;
-                            }
-                        });
-                    }
+                            attrs.LinetypeSource = ObjectLinetypeSource.LinetypeFromObject;
+                            attrs.LinetypeIndex = pattern.Index;
+                        }
+                    });
                 }
                 else if (type == "tree")
                 {
@@ -368,20 +361,18 @@ public static class Drawer
         {
             var curves = new List<Curve>();
 
+            foreach (var ring in rings.EnumerateArray())
             {
-                foreach (var ring in rings.EnumerateArray())
-                {
-                    // A ring is closed explicitly, and the invalid ones (fewer
-                    // than 3 points) are skipped without breaking the drawing.
-                    var points = new List<Point3d>(ring.EnumerateArray().Select(p => Pt(p[0].GetDouble(), p[1].GetDouble(), z)));
-                    // A ring with fewer than three points is skipped silently. When every ring is
-                    // skipped, the list comes back empty and the item draws nothing.
-                    if (points.Count < 3) continue;
-                    // The first point is appended even if the ring already ends on it. The closing
-                    // edge then has zero length.
-                    points.Add(points[0]);
-                    curves.Add(new PolylineCurve(points));
-                }
+                // A ring is closed explicitly, and the invalid ones (fewer
+                // than 3 points) are skipped without breaking the drawing.
+                var points = new List<Point3d>(ring.EnumerateArray().Select(p => Pt(p[0].GetDouble(), p[1].GetDouble(), z)));
+                // A ring with fewer than three points is skipped silently. When every ring is
+                // skipped, the list comes back empty and the item draws nothing.
+                if (points.Count < 3) continue;
+                // The first point is appended even if the ring already ends on it. The closing
+                // edge then has zero length.
+                points.Add(points[0]);
+                curves.Add(new PolylineCurve(points));
             }
 
             return curves;
@@ -409,12 +400,12 @@ public static class Drawer
             // A failed add draws nothing, is not counted and is not stamped.
             if (id == Guid.Empty) return;
             made.Add(id);
-            var object_ = doc.Objects.FindId(id);
-            if (object_ is null) return;
+            var obj = doc.Objects.FindId(id);
+            if (obj is null) return;
             // The stamp is taken from the object as the document stored it, not from the geometry
             // passed in, so a later comparison reads the same thing.
-            var stamped = object_.Attributes.Duplicate();
-            stamped.SetUserString("sida.stamp", Mark(object_.Geometry));
+            var stamped = obj.Attributes.Duplicate();
+            stamped.SetUserString(Importer.StampKey, Mark(obj.Geometry));
             doc.Objects.ModifyAttributes(id, stamped, true);
         }
     }
@@ -461,10 +452,10 @@ public static class Drawer
                 own.Union(box);
         }
 
-        double scaleTo = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+        double toDoc = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
         Point3d corner = bounds.IsValid
             ? new Point3d(
-                bounds.Max.X + Math.Max(gap * scaleTo, (bounds.Max.X - bounds.Min.X) * 0.08),
+                bounds.Max.X + Math.Max(gap * toDoc, (bounds.Max.X - bounds.Min.X) * 0.08),
                 own.IsValid ? own.Min.Y : bounds.Min.Y,
                 0)
             : Point3d.Origin; // an empty file: the origin
