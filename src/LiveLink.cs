@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Tables;
 using Rhino.Display;
 using SidaRhino.Commands;
 
@@ -403,9 +402,8 @@ public static class LiveLink
             }
             catch (Exception ex)
             {
-                string projectAsked = project;
                 string error = ex is SidaException ? ex.Message : $"제도판을 받지 못했습니다: {ex.Message}";
-                _pulled = new Pulled(projectAsked, null, error);
+                _pulled = new Pulled(project, null, error);
             }
         });
     }
@@ -527,7 +525,7 @@ public static class LiveLink
         {
             // Standard names are matched exactly, in lower case. Any other text is tried as a
             // named view, and if no view has that name the projection is left as it is.
-            if (Standard.TryGetValue(show, out var projection)) port.SetProjection(projection.projection, projection.label, true);
+            if (Standard.TryGetValue(show, out var standard)) port.SetProjection(standard.projection, standard.label, true);
             else
             {
                 int index = doc.NamedViews.FindByName(show);

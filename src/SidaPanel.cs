@@ -1,7 +1,5 @@
 using Eto.Forms;
 using Eto.Drawing;
-using Rhino.UI;
-using System.Text.Json;
 using System.Runtime.InteropServices;
 
 namespace SidaRhino;

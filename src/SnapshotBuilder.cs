@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rhino;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -42,7 +41,7 @@ public static class SnapshotBuilder
         double toMetres = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
 
         var layersOut = new List<object>();
-        var meaning = new Dictionary<int, (string?, double?)>();
+        var meaning = new Dictionary<int, (string? Name, double? FloorHeight)>();
         foreach (var (layer, name, floorHeight) in Meanings.All(doc))
         {
             meaning[layer.Index] = (name, floorHeight);
@@ -68,7 +67,7 @@ public static class SnapshotBuilder
             if (layer == null || !layer.IsVisible) continue;
             // On a layer with no meaning, the name is empty and the floor height is null.
             meaning.TryGetValue(obj.Attributes.LayerIndex, out var m);
-            string name = m.Item1 ?? "";
+            string name = m.Name ?? "";
             bool cut = built.Contains(name);
 
             Dictionary<string, object?>? item;
@@ -76,15 +75,15 @@ public static class SnapshotBuilder
             // them differs, the object is measured again.
             if (cache != null && cache.TryGetValue(obj.Id, out var last)
                 && last.Serial == obj.RuntimeSerialNumber && last.Cut == cut
-                && last.FloorHeight == m.Item2 && last.ToMetres == toMetres)
+                && last.FloorHeight == m.FloorHeight && last.ToMetres == toMetres)
             {
                 item = last.Item;
             }
             else
             {
-                item = Measure(obj.Geometry, toMetres, cut, m.Item2, withMeshes && name.Length > 0, withMeshes);
+                item = Measure(obj.Geometry, toMetres, cut, m.FloorHeight, withMeshes && name.Length > 0, withMeshes);
                 if (cache != null)
-                    cache[obj.Id] = new Measured(obj.RuntimeSerialNumber, cut, m.Item2, toMetres, item);
+                    cache[obj.Id] = new Measured(obj.RuntimeSerialNumber, cut, m.FloorHeight, toMetres, item);
             }
             // Objects with no measurement are still marked alive, so their cache entries survive.
             alive.Add(obj.Id);
@@ -94,7 +93,7 @@ public static class SnapshotBuilder
             {
                 ["id"] = obj.Id.ToString(),
                 // A shell carries its host's id (sida.id, or sida.from once it is built).
-                ["sida_id"] = obj.Attributes.GetUserString("sida.id") ?? obj.Attributes.GetUserString("sida.from"),
+                ["sida_id"] = obj.Attributes.GetUserString(Importer.IdKey) ?? obj.Attributes.GetUserString(Importer.FromKey),
                 ["layer"] = layer.FullPath,
                 ["name"] = obj.Name ?? "",
             };
@@ -106,7 +105,7 @@ public static class SnapshotBuilder
 
         var snap = new Dictionary<string, object?>
         {
-            ["schema"] = 1,
+            ["schema"] = SidaClient.Schema,
             ["rhino"] = new Dictionary<string, object?>
             {
                 ["version"] = RhinoApp.Version.ToString(),

@@ -2,7 +2,6 @@
 // A plain stand-in: one Rhino3dm File3dm per document, kept in memory; files are Rhino3dm's.
 using System.Collections.Concurrent;
 using Rhino.Commands;
-using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using Rhino.FileIO;
 
