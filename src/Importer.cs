@@ -45,9 +45,9 @@ public static class Importer
     /// <summary>The message after an import: how many objects came in, and how many edited ones were kept.</summary>
     public static string Said(int count)
     {
-        var that = KeptLast > 0 ? $" 전에 가져온 뒤 고친 개체 {KeptLast}개는 그대로 두었습니다." : "";
-        var own = OwnLayersLast ? "내 파일의 레이어 자리에" : $"레이어 {ParentLayer}";
-        return $"제도판을 가져왔습니다 (개체 {count}개, {own}).{that}";
+        var kept = KeptLast > 0 ? $" 전에 가져온 뒤 고친 개체 {KeptLast}개는 그대로 두었습니다." : "";
+        var where = OwnLayersLast ? "내 파일의 레이어 자리에" : $"레이어 {ParentLayer}";
+        return $"제도판을 가져왔습니다 (개체 {count}개, {where}).{kept}";
     }
 
     public static int Import(RhinoDoc doc, byte[] bytes)
